@@ -58,8 +58,7 @@ public class IPAddressMonitor : MonitorBaseline
         {
             try
             {
-                IPGlobalProperties props = IPGlobalProperties.GetIPGlobalProperties();
-                UnicastIPAddressInformationCollection addrs = props.GetUnicastAddresses();
+                var addrs = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses);
                 if (addrs.Any(a => a.Address.ToString() == IPAddress.ToString()))
                 {
                     if (!_IsListening)

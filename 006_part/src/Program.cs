@@ -33,11 +33,13 @@ namespace UdpMonitorService
 
 
             var svc = new UdpMonitorSvc();
+            svc.Type = Type;
+            svc.MonitorValue = (string)MonitorValue;
             svc.TcpProbePort = TcpProbePort;
             svc.Frequency = Frequency;
             if (StartAsService)
             {
-                _LogWriter = new System.IO.StreamWriter(AppDomain.CurrentDomain.BaseDirectory + @"\Listener_" + DateTime.Now.ToString("yyyyMMdd") + ".log", append: true);
+                _LogWriter = new System.IO.StreamWriter(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Listener_" + DateTime.Now.ToString("yyyyMMdd") + ".log"), append: true);
                 _LogWriter.AutoFlush = true;
                 Console.SetOut(_LogWriter);
                 Console.WriteLine(DateTime.Now.ToString() + ": *** Starting the listener ***");

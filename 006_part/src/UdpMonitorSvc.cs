@@ -1,6 +1,8 @@
 using System;
 using System.ServiceProcess;
-using UdpMonitorAndTCPProbeListener;
+using System.Threading.Tasks;
+using InterfaceMonitor;
+using TcpProbeListener;
 
 namespace UdpMonitorService
 {
@@ -12,10 +14,11 @@ namespace UdpMonitorService
 
     partial class UdpMonitorSvc : ServiceBase
     {
-        private UdpMonitor _Monitor;
-        private TcpProbeListener _TcpProbeListener;
+        private MonitorBaseline _Monitor;
+        private TcpListener _TcpProbeListener;
 
-        public int UdpPort { get; set; }
+        public MonitorType Type { get; set; }
+        public string MonitorValue { get; set; }
         public int TcpProbePort { get; set; }
         public int Frequency { get; set; }
 
@@ -27,23 +30,25 @@ namespace UdpMonitorService
         
         public void StartListening()
         {
-            _TcpProbeListener = new TcpProbeListener(TcpProbePort);
-            _Monitor = new UdpMonitor(UdpPort, Frequency);
-            _Monitor.UdpPortStartedListening += _Monitor_UdpPortStartedListening;
-            _Monitor.UdpPortStoppedListening += _Monitor_UdpPortStoppedListening;
-            _Monitor.StartChecking();
+            _TcpProbeListener = new TcpListener(TcpProbePort);
+            _Monitor = Type == MonitorType.UdpPort ? (MonitorBaseline)new UdpMonitor() : new IPAddressMonitor();
+            _Monitor.SetMonitorValue(MonitorValue);
+            _Monitor.Frequency = Frequency;
+            _Monitor.StartedListening += _Monitor_UdpPortStartedListening;
+            _Monitor.StoppedListening += _Monitor_UdpPortStoppedListening;
+            _Monitor.StartMonitor();
         }
 
         private void _Monitor_UdpPortStoppedListening(object sender, EventArgs e)
         {
-            Console.WriteLine($"Port UDP/{UdpPort} is not listening.");
+            Console.WriteLine(string.Format(_Monitor.GetNotAvailableTitle, MonitorValue));
             _TcpProbeListener.Stop();
         }
 
         private void _Monitor_UdpPortStartedListening(object sender, EventArgs e)
         {
-            Console.WriteLine($"Port UDP/{UdpPort} is listening.");
-            _TcpProbeListener.Start();
+            Console.WriteLine(string.Format(_Monitor.GetAvailableTitle, MonitorValue));
+            new Task(() => _TcpProbeListener.Start(), TaskCreationOptions.LongRunning).Start();
         }
 
         public void StopListening()

@@ -7,7 +7,7 @@ namespace InterfaceMonitor
         public string GetAvailableTitle { get; protected set; }
         public string GetNotAvailableTitle { get; protected set; }
 
-        public int Frequency { get; protected set; } = 3000;
+        public int Frequency { get; set; } = 3000;
 
         public abstract event EventHandler StartedListening;
         public abstract event EventHandler StoppedListening;

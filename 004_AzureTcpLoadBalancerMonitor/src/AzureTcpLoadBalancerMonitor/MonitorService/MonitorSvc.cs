@@ -28,7 +28,7 @@ namespace MonitorService
 		{
 			_TcpProbeListener = new TcpListener(this.TcpProbePort);
 
-			string assemblyPath = AppDomain.CurrentDomain.BaseDirectory + TypeName + ".dll";
+			string assemblyPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, TypeName + ".dll");
 
 			if (!File.Exists(assemblyPath))
 			{

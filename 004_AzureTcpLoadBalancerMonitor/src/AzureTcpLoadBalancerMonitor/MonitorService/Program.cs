@@ -42,7 +42,7 @@ namespace MonitorService
 
 			if (StartAsService)
 			{
-				_LogWriter = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "\\Listener_" + DateTime.Now.ToString("yyyyMMdd") + ".log", true);
+				_LogWriter = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Listener_" + DateTime.Now.ToString("yyyyMMdd") + ".log"), true);
 				_LogWriter.AutoFlush = true;
 
 				Console.SetOut(_LogWriter);

@@ -2,7 +2,7 @@ using System.Net;
 using System.Xml.Serialization;
 using System.ServiceProcess;
 using System.Net.NetworkInformation;
-using MonitorModule;
+using InterfaceMonitor;
 
 namespace MonitorService
 {
