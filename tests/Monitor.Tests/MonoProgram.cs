@@ -94,6 +94,17 @@ namespace Monitor.Tests
             }
         }
 
+        /// <summary>Connects to the TCP probe port on loopback and resets the connection while the probe reads it.</summary>
+        public static void ProbeResets(int port)
+        {
+            using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                socket.Connect(IPAddress.Loopback, port);
+                Thread.Sleep(200);
+                socket.LingerState = new LingerOption(true, 0);
+            }
+        }
+
         public static string LogBesideTheExe()
         {
             return Path.Combine(Folder, "Listener_" + DateTime.Now.ToString("yyyyMMdd") + ".log");

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Monitor.Tests
@@ -49,6 +50,9 @@ namespace Monitor.Tests
                     Assert.True(program.WaitFor("Port UDP/" + udpPort + " is listening."), program.Output);
                     Assert.True(MonoProgram.Until(() => MonoProgram.ProbeAccepts(probePort)), program.Output);
                     Assert.True(program.WaitFor("Received bytes: 5"), program.Output);
+                    MonoProgram.ProbeResets(probePort);
+                    Assert.True(MonoProgram.ProbeAccepts(probePort), program.Output);
+                    Assert.True(MonoProgram.Until(() => Regex.Matches(program.Output, "Received bytes: 5").Count == 2), program.Output);
                 }
 
                 Assert.True(program.WaitFor("Port UDP/" + udpPort + " is not listening."), program.Output);

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -23,13 +24,19 @@ namespace TcpProbeListener
             {
                 string data;
                 TcpClient client = _Listener.AcceptTcpClient();
-                NetworkStream stream = client.GetStream();
-                int length = stream.Read(bytes, 0, bytes.Length);
-                while (length != 0)
+                try
                 {
-                    data = Encoding.ASCII.GetString(bytes, 0, length);
-                    Console.WriteLine("Received bytes: " + data.Length);
-                    length = stream.Read(bytes, 0, bytes.Length);
+                    NetworkStream stream = client.GetStream();
+                    int length = stream.Read(bytes, 0, bytes.Length);
+                    while (length != 0)
+                    {
+                        data = Encoding.ASCII.GetString(bytes, 0, length);
+                        Console.WriteLine("Received bytes: " + data.Length);
+                        length = stream.Read(bytes, 0, bytes.Length);
+                    }
+                }
+                catch (IOException)
+                {
                 }
                 client.Close();
             }
