@@ -34,18 +34,18 @@ namespace UdpMonitorService
             _Monitor = Type == MonitorType.UdpPort ? (MonitorBaseline)new UdpMonitor() : new IPAddressMonitor();
             _Monitor.SetMonitorValue(MonitorValue);
             _Monitor.Frequency = Frequency;
-            _Monitor.StartedListening += _Monitor_UdpPortStartedListening;
-            _Monitor.StoppedListening += _Monitor_UdpPortStoppedListening;
+            _Monitor.StartedListening += _Monitor_StartedListening;
+            _Monitor.StoppedListening += _Monitor_StoppedListening;
             _Monitor.StartMonitor();
         }
 
-        private void _Monitor_UdpPortStoppedListening(object sender, EventArgs e)
+        private void _Monitor_StoppedListening(object sender, EventArgs e)
         {
             Console.WriteLine(string.Format(_Monitor.GetNotAvailableTitle, MonitorValue));
             _TcpProbeListener.Stop();
         }
 
-        private void _Monitor_UdpPortStartedListening(object sender, EventArgs e)
+        private void _Monitor_StartedListening(object sender, EventArgs e)
         {
             Console.WriteLine(string.Format(_Monitor.GetAvailableTitle, MonitorValue));
             new Task(() => _TcpProbeListener.Start(), TaskCreationOptions.LongRunning).Start();
