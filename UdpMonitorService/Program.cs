@@ -8,7 +8,7 @@ namespace UdpMonitorService
     class Program
     {
         static MonitorType Type;
-        static object MonitorValue;
+        static string MonitorValue;
         static int TcpProbePort;
         static int Frequency = 3000;
         static bool StartAsService = false;
@@ -34,7 +34,7 @@ namespace UdpMonitorService
 
             var svc = new UdpMonitorSvc();
             svc.Type = Type;
-            svc.MonitorValue = (string)MonitorValue;
+            svc.MonitorValue = MonitorValue;
             svc.TcpProbePort = TcpProbePort;
             svc.Frequency = Frequency;
             if (StartAsService)
