@@ -12,7 +12,7 @@ public class UdpMonitor : MonitorBaseline
     public override event EventHandler StoppedListening;
 
     public int Port { get; set; } = 162;
-    IPAddress _LocalAddress = new IPAddress(new byte[] { 127, 0, 0, 1 });
+    IPAddress _LocalAddress = IPAddress.Loopback;
     bool _StopRequest = false;
     bool _IsListening = false;
 
