@@ -22,8 +22,9 @@ namespace Monitor.Tests
         private MonoProgram(string command, string arguments)
         {
             _Process = new Process { StartInfo = new ProcessStartInfo(command, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true } };
-            _Process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_Output) _Output.AppendLine(e.Data); };
-            _Process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_Output) _Output.AppendLine(e.Data); };
+            DataReceivedEventHandler append = (s, e) => { if (e.Data != null) lock (_Output) _Output.AppendLine(e.Data); };
+            _Process.OutputDataReceived += append;
+            _Process.ErrorDataReceived += append;
             _Process.Start();
             _Process.BeginOutputReadLine();
             _Process.BeginErrorReadLine();
